@@ -1,0 +1,239 @@
+using ICON.Database;
+using ICON.Provider;
+using ICON.Utilities;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Web;
+using System.Web.Mvc;
+
+namespace eCoSticker.Controllers
+{
+    public class ManageStickerController : Controller
+    {
+        // GET: /ManageSticker/
+        public ActionResult Index()
+        {
+            return View();
+        }
+        public ActionResult Detail()
+        {
+            return View();
+        }
+
+        public ActionResult Upload()
+        {
+            string VCId = Request.QueryString["id"];
+
+            System.Threading.Thread.Sleep(3000);
+
+            bool bStatus = true;
+
+            string sFilename = "";
+            string ID = "";
+            //One shot any files to Cretae id 
+
+            Guid id;
+
+            id = Guid.NewGuid();// Creates and initializes a new GUID.
+
+            ID = id.ToString("N");
+
+            Connection objCon = StaticVariable.GetDB();
+
+            objCon.Open();
+            try
+            {
+                objCon.BeginTransaction();
+
+
+                // Read file information
+                foreach (string file in Request.Files)
+                {
+                    var postedFile = Request.Files[file];
+
+                    if (postedFile.ContentType != "text/xml")
+                    {
+                        return Json(new { status = 0, message = "Error in upload file" });
+                    }
+
+                    // Load XML Document from Post File
+                    System.Xml.XmlDocument xDoc = new System.Xml.XmlDocument();
+
+                    xDoc.XmlResolver = null;
+
+                    xDoc.Load(postedFile.InputStream);
+
+                    sFilename = postedFile.FileName;
+
+
+                    // Read Xml information
+                    System.Xml.XmlNodeList xNodeList = xDoc.SelectNodes("ecodocument");
+
+
+                    if(xNodeList.Count<=0)
+                    {
+                       return Json(new { status = 0, message = "Error ,Data not math" });
+                    }
+
+
+                    List<string> obj = new List<string>();
+
+                    ICON.Database.EcoSticker eco = new ICON.Database.EcoSticker();
+
+                    foreach (System.Xml.XmlNode xNode in xNodeList)
+                    {
+                        eco.Id = ID;
+
+                        eco.VCId = VCId;
+
+                        eco.Brand = xNode.SelectSingleNode("info/brand").InnerXml.ToString();
+
+                        eco.VINNO = xNode.SelectSingleNode("info/vinno").InnerXml.ToString();
+
+                        eco.Model = xNode.SelectSingleNode("info/model").InnerXml.ToString();
+
+                        eco.Grade = xNode.SelectSingleNode("info/grade").InnerXml.ToString();
+
+                        eco.CompanyInfo = xNode.SelectSingleNode("info/companyinfo").InnerXml.ToString();
+
+                        eco.CarId = xNode.SelectSingleNode("info/carid").InnerXml.ToString();
+
+                        obj.Add(xNode.SelectSingleNode("image/thumbnail").InnerXml.ToString());
+
+                        obj.Add(xNode.SelectSingleNode("image/picture").InnerXml.ToString());
+
+                        obj.Add(xNode.SelectSingleNode("sticker/image").InnerXml.ToString());
+
+                        obj.Add(xNode.SelectSingleNode("sticker/pdf").InnerXml.ToString());
+
+
+                         
+                        //Save to database Info
+                        Sys_FileAttach file_Attatch;
+
+                        for (int i = 0; i < obj.Count; i++)
+                        {
+
+                            file_Attatch = new Sys_FileAttach();
+
+                         
+                            switch (i)
+                            {
+                                case 0:
+                                {
+                                    file_Attatch.ID = Guid.NewGuid().ToString("N");
+                                    file_Attatch.RefId = VCId;
+                                    file_Attatch.IsTemp = true;
+                                    file_Attatch.FileData = obj[i];
+                                    file_Attatch.FileDescription = "image/thumbnail";
+
+                                    eco.Img_Thumnail = file_Attatch.ID;
+
+                                    file_Attatch.ExecCommand.Insert(objCon);
+
+                                    break;
+                                }
+                                    case 1:
+                                {
+                                    file_Attatch.ID = Guid.NewGuid().ToString("N");
+                                    file_Attatch.RefId = VCId;
+                                    file_Attatch.IsTemp = true;
+                                    file_Attatch.FileData = obj[i];
+                                    file_Attatch.FileDescription = "image/picture";
+
+                                     eco.Img_Picture = file_Attatch.ID;
+
+                                    file_Attatch.ExecCommand.Insert(objCon);
+
+                                    break;
+                                }
+                                    case 2:
+                                {
+                                       file_Attatch.ID = Guid.NewGuid().ToString("N");
+                                    file_Attatch.RefId = VCId;
+                                    file_Attatch.IsTemp = true;
+                                    file_Attatch.FileData = obj[i];
+                                    file_Attatch.FileDescription = "sticker/image";
+
+                                     eco.Stk_Picture = file_Attatch.ID;
+
+                                    file_Attatch.ExecCommand.Insert(objCon);
+
+                                    break;
+                                }
+                                    case 3:
+                                {
+                                     file_Attatch.ID = Guid.NewGuid().ToString("N");
+                                    file_Attatch.RefId = VCId;
+                                    file_Attatch.IsTemp = true;
+                                    file_Attatch.FileData = obj[i];
+                                    file_Attatch.FileDescription = "sticker/pdf";
+
+                                    eco.Stk_Pdf = file_Attatch.ID;
+
+                                    file_Attatch.ExecCommand.Insert(objCon);
+
+                                    break;
+
+                                }
+
+
+                                default:
+                                    break;
+                            }
+                                                    
+                        }
+
+                          eco.Privatekey=xNode.SelectSingleNode("privatekey").InnerXml.ToString();
+
+                        eco.Status = "Temp";
+
+                        eco.CreateBy ="Administrator";
+
+                        eco.CreateDate =System.DateTime.Now;
+
+                        eco.ModifyBy ="Administrator";
+
+                        eco.ModifyDate = eco.CreateDate;
+
+
+                        eco.ExecCommand.Insert(objCon);
+
+                        objCon.Commit();
+
+
+                   
+                    }
+                   
+
+                }
+            }
+            catch (Exception)
+            {
+                bStatus = false;
+               
+            }
+            finally
+            {
+                objCon.Dispose();
+
+            }
+
+            if (bStatus)
+            {
+
+                return Json(new { status = 1, Filename = sFilename, TransactionId = ID });
+            }
+            else
+            {
+
+                return Json(new { status = 0, message = "Error ,Can't upload this file" });
+            }
+
+
+
+
+        }
+    }
+}

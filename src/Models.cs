@@ -1,0 +1,59 @@
+using System;
+using System.Web;
+
+namespace eCoSticker
+{
+    public enum SearchMode
+    {
+        basic = 0,
+        advance = 1
+        }
+
+    public class DropDownObject
+    {
+        public string Text { get; set; }
+        public string Value { get; set; }
+
+    }
+
+    public class PageInfo
+    {
+        public int TotalRecord { get; set; }
+        public int CurrentPage { get; set; }
+
+        public int RecordPerPage { get; set; }
+
+        public int LastPage
+        {
+
+            get
+            {
+                double d_result = (this.RecordPerPage == 0 ? 0 : Convert.ToDouble(this.TotalRecord) / Convert.ToDouble(this.RecordPerPage));
+
+                d_result = Math.Round(d_result, 2, MidpointRounding.AwayFromZero);
+
+                string[] str_result = d_result.ToString("0.0#").Split(Convert.ToChar("."));
+
+                int result = Convert.ToInt32(str_result[1]) > 0 ? Convert.ToInt32(str_result[0]) + 1 : Convert.ToInt32(str_result[0]);
+
+                return result;
+            }
+        }
+
+
+    }
+
+    public class ResponseObject
+    {
+        public string status { get; set; }
+        public string message { get; set; }
+
+        public object data { get; set; }
+
+        public object optional { get; set; }
+
+    }
+
+
+
+}
