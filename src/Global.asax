@@ -1,0 +1,1 @@
+<%@ Application Inherits="eCoSticker.MvcApplication" Language="C#" %>
