@@ -12,4 +12,5 @@ sed "s#@ROOT@#$PWD/src#; s#@PORT@#$PORT#; s#@FASTCGI@#$FASTCGI#" nginx.conf > /t
 nohup fastcgi-mono-server4 /applications=/:$PWD/src /socket=tcp:127.0.0.1:$FASTCGI > /tmp/ecosticker/fastcgi.log 2>&1 &
 echo $! > /tmp/ecosticker/fastcgi.pid
 nginx -c /tmp/ecosticker/nginx.conf
+for i in $(seq 120); do curl -sf -m 120 -o /dev/null "http://127.0.0.1:$PORT/Home/Index" && break; sleep 1; done
 echo "eCoSticker: http://127.0.0.1:$PORT/"
