@@ -12,5 +12,9 @@ sed "s#@ROOT@#$PWD/src#; s#@PORT@#$PORT#; s#@FASTCGI@#$FASTCGI#" nginx.conf > /t
 nohup fastcgi-mono-server4 /applications=/:$PWD/src /socket=tcp:127.0.0.1:$FASTCGI > /tmp/ecosticker/fastcgi.log 2>&1 &
 echo $! > /tmp/ecosticker/fastcgi.pid
 nginx -c /tmp/ecosticker/nginx.conf
-for i in $(seq 120); do curl -sf -m 120 -o /dev/null "http://127.0.0.1:$PORT/Home/Index" && break; sleep 1; done
+# Waits until the site answers; this first call also makes the database file when it is missing.
+for i in $(seq 120); do
+    curl -sf -m 120 -o /dev/null -H 'Content-Type: application/json' -d '{"obj":{}}' "http://127.0.0.1:$PORT/api/Query/getPrinter" && break
+    sleep 1
+done
 echo "eCoSticker: http://127.0.0.1:$PORT/"

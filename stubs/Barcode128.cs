@@ -33,7 +33,7 @@ namespace iTextSharp.text.pdf
         public Image CreateDrawingImage(Color foreground, Color background)
         {
             List<int> symbols = Encode(Code);
-            int width = 20;
+            int width = 0;
             foreach (int symbol in symbols)
             {
                 width += symbol == Stop ? 13 : 11;
@@ -44,7 +44,7 @@ namespace iTextSharp.text.pdf
             using (Brush brush = new SolidBrush(foreground))
             {
                 graphics.Clear(background);
-                int x = 10;
+                int x = 0;
                 foreach (int symbol in symbols)
                 {
                     string widths = symbol == Stop ? "2331112" : Patterns.Substring(symbol * 6, 6);
