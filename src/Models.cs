@@ -30,9 +30,9 @@ namespace eCoSticker
             {
                 double d_result = (this.RecordPerPage == 0 ? 0 : Convert.ToDouble(this.TotalRecord) / Convert.ToDouble(this.RecordPerPage));
 
-                d_result = Math.Round(d_result, 2, MidpointRounding.AwayFromZero);
+                d_result = Math.Ceiling(d_result);
 
-                string[] str_result = d_result.ToString("0.0#").Split(Convert.ToChar("."));
+                string[] str_result = d_result.ToString("0.0#", System.Globalization.CultureInfo.InvariantCulture).Split(Convert.ToChar("."));
 
                 int result = Convert.ToInt32(str_result[1]) > 0 ? Convert.ToInt32(str_result[0]) + 1 : Convert.ToInt32(str_result[0]);
 

@@ -200,14 +200,14 @@ namespace eCoSticker.Controllers
 
                         eco.ExecCommand.Insert(objCon);
 
-                        objCon.Commit();
-
 
                    
                     }
                    
 
                 }
+
+                objCon.Commit();
             }
             catch (Exception)
             {

@@ -7,6 +7,7 @@ using System.Collections.Specialized;
 using System.Data;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -69,8 +70,19 @@ namespace eCoSticker.Tests
         {
             NewVc("ECO-FILTER-1");
             NewVc("ECO-FILTER-2");
-            JObject result = Json(new Api.ManageStickerController().LoadEcosticker(Body("{gridOption:{CurrentPage:1,PageSize:1},objSearch:{vcno:'filter'}}")));
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            JObject result;
+            try
+            {
+                result = Json(new Api.ManageStickerController().LoadEcosticker(Body("{gridOption:{CurrentPage:1,PageSize:1},objSearch:{vcno:'filter'}}")));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
             Assert.Equal(2, (int)result["data"]["info"]["TotalRecord"]);
+            Assert.Equal(2, (int)result["data"]["info"]["LastPage"]);
             JToken row = Assert.Single(result["data"]["data"]);
             Assert.Equal("ECO-FILTER-2", (string)row["VCNO"]);
             Assert.Equal("02/01/2026 3:04", (string)row["vcCreateDate"]);
@@ -123,11 +135,13 @@ namespace eCoSticker.Tests
         }
 
         [Fact]
-        public void PrintSticker_FailsForAPrinterThatCupsDoesNotKnow()
+        public void PrintSticker_AndGenerateVinno_FailForAPrinterThatCupsDoesNotKnow()
         {
             string vin = sticker.Value[0] + "-2";
             JObject result = Json(new Api.ManageStickerController().PrintSticker(vin, Printer("NoSuchQueue"), "tester"));
             Assert.Equal("0", (string)result["status"]);
+            JObject generated = Json(new Api.ManageStickerController().Generatevinno(Body("{obj:{Id:'" + vin + "',printId:'" + Printer("NoSuchQueue") + "',user:'tester'}}")));
+            Assert.Equal("0", (string)generated["status"]);
         }
 
         [Fact]
@@ -172,7 +186,9 @@ namespace eCoSticker.Tests
             Assert.Equal(2, Json(setting.getRole(Body("{}")))["data"].Children().Count());
             setting.SaveUser(Body("{Id:'',name:'Ann',email:'ann@example.com',password:'p',telephone:'1',roles:['admin','operator']}"));
             Assert.Equal("Duplicate  Email", (string)Json(setting.SaveUser(Body("{Id:'',name:'A',email:'ANN@example.com',password:'p',telephone:'',roles:[]}")))["message"]);
+            Assert.Equal("No value of Email.", (string)Json(setting.SaveUser(Body("{Id:'',name:'N',email:'',password:'p',telephone:'',roles:['admin']}")))["message"]);
             JToken ann = Account("ann@example.com");
+            Assert.NotEqual("p", Query("select Password from Master_User where Id = @id", (string)ann["Id"]).Rows[0][0]);
             Assert.Equal(" Admin, Operator", (string)ann["RoleName"]);
 
             setting.SaveUser(Body("{Id:'" + ann["Id"] + "',name:'Ann B',email:'ann@example.com',telephone:'2',roles:['operator']}"));
@@ -182,6 +198,8 @@ namespace eCoSticker.Tests
             var saved = (System.Web.Http.Results.JsonResult<object>)setting.saveAccount(Body("{Id:'',name:'Bob',email:'bob@example.com',password:'p',telephone:'3'}"));
             Assert.Equal("1", (string)Json(saved.Content)["status"]);
             Assert.Equal("Bob", (string)Account("bob@example.com")["Name"]);
+            saved = (System.Web.Http.Results.JsonResult<object>)setting.saveAccount(Body("{Id:'',name:{},email:'eve@example.com'}"));
+            Assert.Null(Json(saved.Content)["exception"]);
 
             Assert.Equal("No value of ID.", (string)Json(setting.Deleteuser(Body("{Id:''}")))["message"]);
             setting.Deleteuser(Body("{Id:'" + ann["Id"] + "'}"));

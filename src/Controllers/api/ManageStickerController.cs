@@ -291,7 +291,7 @@ namespace eCoSticker.Controllers.api
             }
             catch
             {
-
+                return new HttpResponseMessage(HttpStatusCode.InternalServerError);
             }
             finally
             {
@@ -428,9 +428,7 @@ namespace eCoSticker.Controllers.api
                 var sobj = new Master_VINNO(conn, (string)obj["Id"]);
                 if (sobj.Status == "active")
                 {
-                    PrintSticker(sobj.Id,printId,user);
-
-                    return new { status = "1", message = "Success" };
+                    return PrintSticker(sobj.Id,printId,user);
                 }
 
                 var parem = new ParameterCollection();
@@ -484,15 +482,15 @@ namespace eCoSticker.Controllers.api
                }
                     
                image.Save(en);
+                image.Dispose();
+                barcodeBitmap.Dispose();
 
                 sobj.Status = "active";
                 sobj.StickerRef = en;
                 sobj.StorageMethod = "path";
                 sobj.ExecCommand.Update(conn);
 
-                PrintSticker(sobj.Id, printId, user);
-
-                return new { status = "1", message = "Success" };
+                return PrintSticker(sobj.Id, printId, user);
 
             }
             catch (Exception ex)
@@ -624,16 +622,17 @@ namespace eCoSticker.Controllers.api
                 pd.DefaultPageSettings.Landscape = false;
                 pd.PrintPage += (object sender, System.Drawing.Printing.PrintPageEventArgs args ) => 
                 {
-                    System.Drawing.Image imageBmp = System.Drawing.Image.FromFile(filePath);
-                    args.Graphics.DrawImage(imageBmp, 0, 0, 795, 1137);
+                    using (System.Drawing.Image imageBmp = System.Drawing.Image.FromFile(filePath))
+                    {
+                        args.Graphics.DrawImage(imageBmp, 0, 0, 795, 1137);
+                    }
                 };
-                sobj.PrintCount = sobj.PrintCount + 1;
-                sobj.ExecCommand.Update(conn);
-
                 var log = new Log_Print();
                 try
                 {
                    pd.Print();
+                   sobj.PrintCount = sobj.PrintCount + 1;
+                   sobj.ExecCommand.Update(conn);
 
                    log.Id = Guid.NewGuid().ToString("N");
                    log.PrintBy = user;
@@ -642,7 +641,11 @@ namespace eCoSticker.Controllers.api
                    log.VINNo = sobj.VINNO;
                    log.ExecCommand.Insert(conn);
 
-                    GenerateXml(sobj.Id);
+                    var xml = GenerateXml(sobj.Id);
+                    if (xml.status == "0")
+                    {
+                        return xml;
+                    }
                 }
                 catch (Exception ex)
                 {

@@ -31,7 +31,7 @@ namespace eCoSticker.Controllers.api
                 query.AppendLine("SELECT ");
                 query.AppendLine("	 ROW_NUMBER() OVER( ORDER BY M.CreateDate DESC) AS rw,");
                 query.AppendLine("	 MU.Id,");
-                query.AppendLine("		STUFF((SELECT ', '+ CAST(R.Name AS VARCHAR(10)) [text()]");
+                query.AppendLine("		STUFF((SELECT ', '+ CAST(R.Name AS NVARCHAR(MAX)) [text()]");
                 query.AppendLine("			FROM Master_Role R");
                 query.AppendLine("			LEFT JOIN Mapping_RoleUser MR ON R.Id = MR.RoleId");
                 query.AppendLine("			WHERE MR.UserId = MU.Id");
@@ -189,7 +189,7 @@ namespace eCoSticker.Controllers.api
                 Master_User User = new Master_User();
                 User.Name = (param.name == null) ? "" : (string)param.name;
                 User.Username = (param.email == null) ? "" : (string)param.email;
-                User.Password = (param.password == null) ? "" : (string)param.password;
+                User.Password = HashPassword((param.password == null) ? "" : (string)param.password);
                 User.Tel = (param.telephone == null) ? "" : (string)param.telephone;
                 User.CreateDate = DateTime.Now;
 
@@ -210,7 +210,7 @@ namespace eCoSticker.Controllers.api
             }
             catch (Exception ex)
             {
-                result = new { status = 0, message = ex.Message, exception = ex };
+                result = new { status = 0, message = ex.Message };
             }
             finally
             {
@@ -263,13 +263,21 @@ namespace eCoSticker.Controllers.api
 
 
                         user.Id = Guid.NewGuid().ToString("N");
-                        user.Password = (param.password == null) ? "" : (string)param.password;
+                        user.Password = HashPassword((param.password == null) ? "" : (string)param.password);
                         user.Status = "active";
                         user.CreateBy = "Administrator";
                         user.CreateDate = DateTime.Now;
                         user.MidifyBy = "Administrator";
                         user.ModifyDate = DateTime.Now;
                         user.ExecCommand.Insert(dbConn);
+                    }
+                    else
+                    {
+                        return new
+                        {
+                            status = 0,
+                            message = "No value of Email."
+                        };
                     }
                 }
                 else
@@ -323,6 +331,15 @@ namespace eCoSticker.Controllers.api
 
 
         }
+        // PBKDF2 (SHA-256) with a random salt: the salt and the hash, in base64.
+        private static string HashPassword(string password)
+        {
+            using (var pbkdf2 = new System.Security.Cryptography.Rfc2898DeriveBytes(password, 16, 10000, System.Security.Cryptography.HashAlgorithmName.SHA256))
+            {
+                return System.Convert.ToBase64String(pbkdf2.Salt.Concat(pbkdf2.GetBytes(32)).ToArray());
+            }
+        }
+
         [ActionName("Deleteuser")]
         [HttpPost]
         public object Deleteuser(dynamic param)
