@@ -138,9 +138,10 @@ namespace eCoSticker.Tests
         public void PrintSticker_AndGenerateVinno_FailForAPrinterThatCupsDoesNotKnow()
         {
             string vin = sticker.Value[0] + "-2";
-            JObject result = Json(new Api.ManageStickerController().PrintSticker(vin, Printer("NoSuchQueue"), "tester"));
+            string printer = Printer("NoSuchQueue");
+            JObject result = Json(new Api.ManageStickerController().PrintSticker(vin, printer, "tester"));
             Assert.Equal("0", (string)result["status"]);
-            JObject generated = Json(new Api.ManageStickerController().Generatevinno(Body("{obj:{Id:'" + vin + "',printId:'" + Printer("NoSuchQueue") + "',user:'tester'}}")));
+            JObject generated = Json(new Api.ManageStickerController().Generatevinno(Body("{obj:{Id:'" + vin + "',printId:'" + printer + "',user:'tester'}}")));
             Assert.Equal("0", (string)generated["status"]);
         }
 
