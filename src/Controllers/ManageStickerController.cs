@@ -87,25 +87,25 @@ namespace eCoSticker.Controllers
 
                         eco.VCId = VCId;
 
-                        eco.Brand = xNode.SelectSingleNode("info/brand").InnerXml.ToString();
+                        eco.Brand = xNode.SelectSingleNode("info/brand").InnerXml;
 
-                        eco.VINNO = xNode.SelectSingleNode("info/vinno").InnerXml.ToString();
+                        eco.VINNO = xNode.SelectSingleNode("info/vinno").InnerXml;
 
-                        eco.Model = xNode.SelectSingleNode("info/model").InnerXml.ToString();
+                        eco.Model = xNode.SelectSingleNode("info/model").InnerXml;
 
-                        eco.Grade = xNode.SelectSingleNode("info/grade").InnerXml.ToString();
+                        eco.Grade = xNode.SelectSingleNode("info/grade").InnerXml;
 
-                        eco.CompanyInfo = xNode.SelectSingleNode("info/companyinfo").InnerXml.ToString();
+                        eco.CompanyInfo = xNode.SelectSingleNode("info/companyinfo").InnerXml;
 
-                        eco.CarId = xNode.SelectSingleNode("info/carid").InnerXml.ToString();
+                        eco.CarId = xNode.SelectSingleNode("info/carid").InnerXml;
 
-                        obj.Add(xNode.SelectSingleNode("image/thumbnail").InnerXml.ToString());
+                        obj.Add(xNode.SelectSingleNode("image/thumbnail").InnerXml);
 
-                        obj.Add(xNode.SelectSingleNode("image/picture").InnerXml.ToString());
+                        obj.Add(xNode.SelectSingleNode("image/picture").InnerXml);
 
-                        obj.Add(xNode.SelectSingleNode("sticker/image").InnerXml.ToString());
+                        obj.Add(xNode.SelectSingleNode("sticker/image").InnerXml);
 
-                        obj.Add(xNode.SelectSingleNode("sticker/pdf").InnerXml.ToString());
+                        obj.Add(xNode.SelectSingleNode("sticker/pdf").InnerXml);
 
 
                          
@@ -185,7 +185,7 @@ namespace eCoSticker.Controllers
                                                     
                         }
 
-                          eco.Privatekey=xNode.SelectSingleNode("privatekey").InnerXml.ToString();
+                          eco.Privatekey=xNode.SelectSingleNode("privatekey").InnerXml;
 
                         eco.Status = "Temp";
 

@@ -264,7 +264,7 @@ namespace eCoSticker.Controllers.api
         [HttpGet, ActionName("getimage")]
         public HttpResponseMessage getImage(string id)
         {
-            var previewBuffer = (byte[])null;
+            byte[] previewBuffer = null;
 
             Connection conn = StaticVariable.GetDB();
             HttpResponseMessage result = null;
@@ -688,13 +688,13 @@ namespace eCoSticker.Controllers.api
 
                 System.Xml.XmlWriterSettings settings = new System.Xml.XmlWriterSettings();
                 settings.Indent = true;
-                settings.IndentChars = ("\t");
+                settings.IndentChars = "\t";
                 settings.NewLineOnAttributes = true;
 
                 string path = config.Value + "/" + VINNo.VINNO + ".xml";
 
 
-                using (System.Xml.XmlWriter writer = System.Xml.XmlWriter.Create(System.IO.Path.Combine(path), settings))
+                using (System.Xml.XmlWriter writer = System.Xml.XmlWriter.Create(path, settings))
                 {
                     writer.WriteStartDocument();
                     writer.WriteStartElement("tabMESInterfacePMCDeviceQU");

@@ -48,7 +48,7 @@ namespace eCoSticker.Controllers.api
                     {
                         status = "1",
                         message = "success",
-                        data = (List<Dictionary<string, object>>)ICON.Utilities.Convert.ConvertRowToClass(data)
+                        data = ICON.Utilities.Convert.ConvertRowToClass(data)
                     };
                 }
                 catch (Exception)

@@ -59,7 +59,7 @@ namespace eCoSticker.Controllers.api
                 List<object> data = new List<object>();
                 foreach (DataRow dr in dtsearch.Rows)
                 {
-                    data.Add((Dictionary<string, object>)ICON.Utilities.Convert.ConvertRowToClass(dr));
+                    data.Add(ICON.Utilities.Convert.ConvertRowToClass(dr));
                 }
 
                 var result = data.Skip(gridOption.CurrentPage * gridOption.PageSize).Take(gridOption.PageSize);
@@ -104,7 +104,7 @@ namespace eCoSticker.Controllers.api
                 {
                     status = "1",
                     message = "success",
-                    data = (List<Dictionary<string, object>>)ICON.Utilities.Convert.ConvertRowToClass(dtsearch)
+                    data = ICON.Utilities.Convert.ConvertRowToClass(dtsearch)
                 };
 
             }
@@ -161,7 +161,7 @@ namespace eCoSticker.Controllers.api
                 {
                     status = "1",
                     message = "success",
-                    data = (List<Dictionary<string, object>>)ICON.Utilities.Convert.ConvertRowToClass(dtsearch)
+                    data = ICON.Utilities.Convert.ConvertRowToClass(dtsearch)
                 };
 
             }
@@ -418,7 +418,7 @@ namespace eCoSticker.Controllers.api
                 List<object> data = new List<object>();
                 foreach (DataRow dr in dtsearch.Rows)
                 {
-                    data.Add((Dictionary<string, object>)ICON.Utilities.Convert.ConvertRowToClass(dr));
+                    data.Add(ICON.Utilities.Convert.ConvertRowToClass(dr));
                 }
 
                 var result = data.Skip(gridOption.CurrentPage * gridOption.PageSize).Take(gridOption.PageSize);
@@ -470,7 +470,7 @@ namespace eCoSticker.Controllers.api
                 Sys_Config cfg = new Sys_Config();
                 cfg.Value = (param.Value == null || param.Value == "") ? "" : (string)param.Value;
                 cfg.Description = (param.Description == null || param.Description == "") ? "" : (string)param.Description;
-                if ((param.Id == null || param.Id == ""|| param.Id == ""))
+                if (param.Id == null || param.Id == "")
                 {
                     return new
                     {
@@ -530,7 +530,7 @@ namespace eCoSticker.Controllers.api
                 List<object> data = new List<object>();
                 foreach (DataRow dr in dtsearch.Rows)
                 {
-                    data.Add((Dictionary<string, object>)ICON.Utilities.Convert.ConvertRowToClass(dr));
+                    data.Add(ICON.Utilities.Convert.ConvertRowToClass(dr));
                 }
 
                 var result = data.Skip(gridOption.CurrentPage * gridOption.PageSize).Take(gridOption.PageSize);
