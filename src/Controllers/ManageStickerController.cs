@@ -30,14 +30,8 @@ namespace eCoSticker.Controllers
             bool bStatus = true;
 
             string sFilename = "";
-            string ID = "";
-            //One shot any files to Cretae id 
-
-            Guid id;
-
-            id = Guid.NewGuid();// Creates and initializes a new GUID.
-
-            ID = id.ToString("N");
+            // One id for all the files of this upload
+            string ID = Guid.NewGuid().ToString("N");
 
             Connection objCon = StaticVariable.GetDB();
 

@@ -267,7 +267,6 @@ namespace eCoSticker.Controllers.api
             byte[] previewBuffer = null;
 
             Connection conn = StaticVariable.GetDB();
-            HttpResponseMessage result = null;
             conn.Open();
             try
             {
@@ -283,9 +282,7 @@ namespace eCoSticker.Controllers.api
                     atc.ExecCommand.Load(dt.Rows[0]);
                 }else
                 {
-                    result = new HttpResponseMessage(HttpStatusCode.InternalServerError);
-                    return result;
-
+                    return new HttpResponseMessage(HttpStatusCode.InternalServerError);
                 }
                     previewBuffer = System.Convert.FromBase64String(atc.FileData);
             }
@@ -298,7 +295,7 @@ namespace eCoSticker.Controllers.api
                 conn.Dispose();
             }
 
-            result = new HttpResponseMessage(HttpStatusCode.OK);
+            var result = new HttpResponseMessage(HttpStatusCode.OK);
             result.Content = new ByteArrayContent(previewBuffer);
             result.Content.Headers.ContentType = new MediaTypeHeaderValue("application/pdf");
 
@@ -453,15 +450,13 @@ namespace eCoSticker.Controllers.api
                var image_vinno = sobj.VINNO;
                 PointF dataPosition = new PointF(750, 1405);
                 String en = System.AppDomain.CurrentDomain.BaseDirectory + "temp\\Images\\" + image_vinno + ".jpg";
-               
-                Bitmap barcodeBitmap;
 
                 var barcode = new Barcode128();
                 barcode.CodeType = Barcode.CODE128;
                 barcode.ChecksumText = true;
                 barcode.GenerateChecksum = true;
                 barcode.Code = image_vinno;
-                barcodeBitmap = new Bitmap(barcode.CreateDrawingImage(System.Drawing.Color.Black, System.Drawing.Color.White)); 
+                Bitmap barcodeBitmap = new Bitmap(barcode.CreateDrawingImage(System.Drawing.Color.Black, System.Drawing.Color.White)); 
 	
 
                 System.Drawing.Image image = Base64ToImage(base64_image);
