@@ -186,24 +186,24 @@ namespace eCoSticker.Controllers.api
             object result;
             try
             {
-                Master_User User = new Master_User();
-                User.Name = (param.name == null) ? "" : (string)param.name;
-                User.Username = (param.email == null) ? "" : (string)param.email;
-                User.Password = HashPassword((param.password == null) ? "" : (string)param.password);
-                User.Tel = (param.telephone == null) ? "" : (string)param.telephone;
-                User.CreateDate = DateTime.Now;
+                Master_User user = new Master_User();
+                user.Name = (param.name == null) ? "" : (string)param.name;
+                user.Username = (param.email == null) ? "" : (string)param.email;
+                user.Password = HashPassword((param.password == null) ? "" : (string)param.password);
+                user.Tel = (param.telephone == null) ? "" : (string)param.telephone;
+                user.CreateDate = DateTime.Now;
 
                 if (param.Id == null || param.Id == ""){
                     
-                    User.Id = Guid.NewGuid().ToString("N");
-                    User.Status = "active";
-                    User.ModifyDate = DateTime.Now;
-                    User.ExecCommand.Insert(dbConn);
+                    user.Id = Guid.NewGuid().ToString("N");
+                    user.Status = "active";
+                    user.ModifyDate = DateTime.Now;
+                    user.ExecCommand.Insert(dbConn);
                 }
                 else
                 {
-                    User.Id = (string)param.Id;
-                    User.ExecCommand.Update(dbConn);
+                    user.Id = (string)param.Id;
+                    user.ExecCommand.Update(dbConn);
                 }
 
                 result = new { status = "1", message = "success" };
@@ -227,7 +227,7 @@ namespace eCoSticker.Controllers.api
             dbConn.Open();
             try
             {
-                List<string> role_userids = param.roles.ToObject<List<string>>();
+                List<string> roleIds = param.roles.ToObject<List<string>>();
 
                 dbConn.BeginTransaction();
                 Master_User user = new Master_User();
@@ -298,13 +298,13 @@ namespace eCoSticker.Controllers.api
 
                 // insert
 
-                if (role_userids.Count > 0)
+                if (roleIds.Count > 0)
                 {
-                    foreach (string role_userid in role_userids)
+                    foreach (string roleId in roleIds)
                     {
                         Mapping_RoleUser objRoleUser = new Mapping_RoleUser();
                         objRoleUser.UserId = user.Id;
-                        objRoleUser.RoleId = role_userid;
+                        objRoleUser.RoleId = roleId;
                         objRoleUser.ExecCommand.Insert(dbConn);
 
                     }
