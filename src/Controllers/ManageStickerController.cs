@@ -71,7 +71,7 @@ namespace eCoSticker.Controllers
                     }
 
 
-                    List<string> obj = new List<string>();
+                    List<string> fileData = new List<string>();
 
                     ICON.Database.EcoSticker eco = new ICON.Database.EcoSticker();
 
@@ -93,80 +93,80 @@ namespace eCoSticker.Controllers
 
                         eco.CarId = xNode.SelectSingleNode("info/carid").InnerXml;
 
-                        obj.Add(xNode.SelectSingleNode("image/thumbnail").InnerXml);
+                        fileData.Add(xNode.SelectSingleNode("image/thumbnail").InnerXml);
 
-                        obj.Add(xNode.SelectSingleNode("image/picture").InnerXml);
+                        fileData.Add(xNode.SelectSingleNode("image/picture").InnerXml);
 
-                        obj.Add(xNode.SelectSingleNode("sticker/image").InnerXml);
+                        fileData.Add(xNode.SelectSingleNode("sticker/image").InnerXml);
 
-                        obj.Add(xNode.SelectSingleNode("sticker/pdf").InnerXml);
+                        fileData.Add(xNode.SelectSingleNode("sticker/pdf").InnerXml);
 
 
                          
                         //Save to database Info
-                        Sys_FileAttach file_Attatch;
+                        Sys_FileAttach fileAttach;
 
-                        for (int i = 0; i < obj.Count; i++)
+                        for (int i = 0; i < fileData.Count; i++)
                         {
 
-                            file_Attatch = new Sys_FileAttach();
+                            fileAttach = new Sys_FileAttach();
 
                          
                             switch (i)
                             {
                                 case 0:
                                 {
-                                    file_Attatch.ID = Guid.NewGuid().ToString("N");
-                                    file_Attatch.RefId = VCId;
-                                    file_Attatch.IsTemp = true;
-                                    file_Attatch.FileData = obj[i];
-                                    file_Attatch.FileDescription = "image/thumbnail";
+                                    fileAttach.ID = Guid.NewGuid().ToString("N");
+                                    fileAttach.RefId = VCId;
+                                    fileAttach.IsTemp = true;
+                                    fileAttach.FileData = fileData[i];
+                                    fileAttach.FileDescription = "image/thumbnail";
 
-                                    eco.Img_Thumnail = file_Attatch.ID;
+                                    eco.Img_Thumnail = fileAttach.ID;
 
-                                    file_Attatch.ExecCommand.Insert(objCon);
+                                    fileAttach.ExecCommand.Insert(objCon);
 
                                     break;
                                 }
                                     case 1:
                                 {
-                                    file_Attatch.ID = Guid.NewGuid().ToString("N");
-                                    file_Attatch.RefId = VCId;
-                                    file_Attatch.IsTemp = true;
-                                    file_Attatch.FileData = obj[i];
-                                    file_Attatch.FileDescription = "image/picture";
+                                    fileAttach.ID = Guid.NewGuid().ToString("N");
+                                    fileAttach.RefId = VCId;
+                                    fileAttach.IsTemp = true;
+                                    fileAttach.FileData = fileData[i];
+                                    fileAttach.FileDescription = "image/picture";
 
-                                     eco.Img_Picture = file_Attatch.ID;
+                                     eco.Img_Picture = fileAttach.ID;
 
-                                    file_Attatch.ExecCommand.Insert(objCon);
+                                    fileAttach.ExecCommand.Insert(objCon);
 
                                     break;
                                 }
                                     case 2:
                                 {
-                                       file_Attatch.ID = Guid.NewGuid().ToString("N");
-                                    file_Attatch.RefId = VCId;
-                                    file_Attatch.IsTemp = true;
-                                    file_Attatch.FileData = obj[i];
-                                    file_Attatch.FileDescription = "sticker/image";
+                                       fileAttach.ID = Guid.NewGuid().ToString("N");
+                                    fileAttach.RefId = VCId;
+                                    fileAttach.IsTemp = true;
+                                    fileAttach.FileData = fileData[i];
+                                    fileAttach.FileDescription = "sticker/image";
 
-                                     eco.Stk_Picture = file_Attatch.ID;
+                                     eco.Stk_Picture = fileAttach.ID;
 
-                                    file_Attatch.ExecCommand.Insert(objCon);
+                                    fileAttach.ExecCommand.Insert(objCon);
 
                                     break;
                                 }
                                     case 3:
                                 {
-                                     file_Attatch.ID = Guid.NewGuid().ToString("N");
-                                    file_Attatch.RefId = VCId;
-                                    file_Attatch.IsTemp = true;
-                                    file_Attatch.FileData = obj[i];
-                                    file_Attatch.FileDescription = "sticker/pdf";
+                                     fileAttach.ID = Guid.NewGuid().ToString("N");
+                                    fileAttach.RefId = VCId;
+                                    fileAttach.IsTemp = true;
+                                    fileAttach.FileData = fileData[i];
+                                    fileAttach.FileDescription = "sticker/pdf";
 
-                                    eco.Stk_Pdf = file_Attatch.ID;
+                                    eco.Stk_Pdf = fileAttach.ID;
 
-                                    file_Attatch.ExecCommand.Insert(objCon);
+                                    fileAttach.ExecCommand.Insert(objCon);
 
                                     break;
 

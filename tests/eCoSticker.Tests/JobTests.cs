@@ -149,9 +149,9 @@ namespace eCoSticker.Tests
         public void SearchVinno_FindsAVinOfAnActiveVc_AndSaysNotFoundOtherwise()
         {
             string vc = sticker.Value[0];
-            JObject found = Json(new Api.ManageStickerController().SerchVinno(Body("{obj:{VINNO:'VC-STICKER-V2'}}")));
+            JObject found = Json(new Api.ManageStickerController().SearchVinno(Body("{obj:{VINNO:'VC-STICKER-V2'}}")));
             Assert.Equal(vc + "-2", (string)Assert.Single(found["data"])["Id"]);
-            JObject missing = Json(new Api.ManageStickerController().SerchVinno(Body("{obj:{VINNO:'NO-SUCH-VIN'}}")));
+            JObject missing = Json(new Api.ManageStickerController().SearchVinno(Body("{obj:{VINNO:'NO-SUCH-VIN'}}")));
             Assert.Equal("Not Found", (string)missing["message"]);
         }
 

@@ -236,16 +236,16 @@ namespace eCoSticker.Controllers.api
 
                 var delsql = new StringBuilder();
                 delsql.AppendLine("Delete  Sys_FileAttach  where RefId = @refid and IsTemp = 1");
-                var param4 = new ParameterCollection();
-                param4.AddWithValue("@refid", eco.VCId);
-                conn.ExecuteCommand(delsql.ToString(),param4);
+                var attachParam = new ParameterCollection();
+                attachParam.AddWithValue("@refid", eco.VCId);
+                conn.ExecuteCommand(delsql.ToString(),attachParam);
 
 
                delsql = new StringBuilder();
                 delsql.AppendLine("Delete  EcoSticker  where VCId = @vcid and Status = 'Temp' ");
-                var param5 = new ParameterCollection();
-                param5.AddWithValue("@vcid", eco.VCId);
-                conn.ExecuteCommand(delsql.ToString(), param5);
+                var stickerParam = new ParameterCollection();
+                stickerParam.AddWithValue("@vcid", eco.VCId);
+                conn.ExecuteCommand(delsql.ToString(), stickerParam);
 
 
                 conn.Commit();
@@ -422,14 +422,14 @@ namespace eCoSticker.Controllers.api
             {
                 string printId = (string)obj["printId"];
                 string user = (string)obj["user"];
-                var sobj = new Master_VINNO(conn, (string)obj["Id"]);
-                if (sobj.Status == "active")
+                var vinno = new Master_VINNO(conn, (string)obj["Id"]);
+                if (vinno.Status == "active")
                 {
-                    return PrintSticker(sobj.Id,printId,user);
+                    return PrintSticker(vinno.Id,printId,user);
                 }
 
-                var parem = new ParameterCollection();
-                parem.AddWithValue("@vc", sobj.VCId);
+                var sqlParam = new ParameterCollection();
+                sqlParam.AddWithValue("@vc", vinno.VCId);
                 var sql = new StringBuilder();
                 sql.AppendLine("select ");
                 sql.AppendLine(" * ");
@@ -440,16 +440,16 @@ namespace eCoSticker.Controllers.api
                 sql.AppendLine(" and ");
                 sql.AppendLine(" FileDescription = 'sticker/image' ");
 
-                var table = conn.ExecuteQuery(sql.ToString(), parem);
+                var table = conn.ExecuteQuery(sql.ToString(), sqlParam);
 
-                Sys_FileAttach fileAttache = new Sys_FileAttach();
-                fileAttache.ExecCommand.Load(table.Rows[0]);
+                Sys_FileAttach fileAttach = new Sys_FileAttach();
+                fileAttach.ExecCommand.Load(table.Rows[0]);
 
-                var base64_image = fileAttache.FileData;
+                var base64_image = fileAttach.FileData;
 
-               var image_vinno = sobj.VINNO;
+               var image_vinno = vinno.VINNO;
                 PointF dataPosition = new PointF(750, 1405);
-                String en = System.AppDomain.CurrentDomain.BaseDirectory + "temp\\Images\\" + image_vinno + ".jpg";
+                String stickerPath = System.AppDomain.CurrentDomain.BaseDirectory + "temp\\Images\\" + image_vinno + ".jpg";
 
                 var barcode = new Barcode128();
                 barcode.CodeType = Barcode.CODE128;
@@ -460,32 +460,32 @@ namespace eCoSticker.Controllers.api
 	
 
                 System.Drawing.Image image = Base64ToImage(base64_image);
-                using (System.Drawing.Graphics gg = System.Drawing.Graphics.FromImage(image))
+                using (System.Drawing.Graphics graphics = System.Drawing.Graphics.FromImage(image))
                 {
-                gg.CompositingQuality = System.Drawing.Drawing2D.CompositingQuality.HighQuality;
-                gg.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
-                gg.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
+                graphics.CompositingQuality = System.Drawing.Drawing2D.CompositingQuality.HighQuality;
+                graphics.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
+                graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
 
                 using (System.Drawing.Font arialFont = new System.Drawing.Font("Arial", 16))
                 {
-                    gg.DrawString(image_vinno, arialFont, System.Drawing.Brushes.Black, dataPosition);
-                    gg.DrawImage(barcodeBitmap, 50, 1405, 300, 20);
+                    graphics.DrawString(image_vinno, arialFont, System.Drawing.Brushes.Black, dataPosition);
+                    graphics.DrawImage(barcodeBitmap, 50, 1405, 300, 20);
                      
                   }
                  
 
                }
                     
-               image.Save(en);
+               image.Save(stickerPath);
                 image.Dispose();
                 barcodeBitmap.Dispose();
 
-                sobj.Status = "active";
-                sobj.StickerRef = en;
-                sobj.StorageMethod = "path";
-                sobj.ExecCommand.Update(conn);
+                vinno.Status = "active";
+                vinno.StickerRef = stickerPath;
+                vinno.StorageMethod = "path";
+                vinno.ExecCommand.Update(conn);
 
-                return PrintSticker(sobj.Id, printId, user);
+                return PrintSticker(vinno.Id, printId, user);
 
             }
             catch (Exception ex)
@@ -511,7 +511,7 @@ namespace eCoSticker.Controllers.api
         }
 
         [ActionName("searchvinno"), HttpPost]
-        public dynamic SerchVinno(dynamic param)
+        public dynamic SearchVinno(dynamic param)
         {
             var obj = Convert.ToObject<Dictionary<string, object>>(param.obj);
 
@@ -520,8 +520,8 @@ namespace eCoSticker.Controllers.api
 
             try
             {
-                var param2 = new ParameterCollection();
-                param2.AddWithValue("@vin", (string)obj["VINNO"]);
+                var sqlParam = new ParameterCollection();
+                sqlParam.AddWithValue("@vin", (string)obj["VINNO"]);
 
                 var sql = new StringBuilder();
 
@@ -544,7 +544,7 @@ namespace eCoSticker.Controllers.api
                 sql.AppendLine("where vn.VINNO = @vin ");
                 sql.AppendLine("and vc.Status = 'active'");
 
-                var table = conn.ExecuteQuery(sql.ToString(), param2);
+                var table = conn.ExecuteQuery(sql.ToString(), sqlParam);
 
 
 
@@ -585,8 +585,8 @@ namespace eCoSticker.Controllers.api
 
             try
             {
-                var vnno = new Master_VINNO(conn, (string)obj["Id"]);
-                return new ResponseObject { status = "1", message = "success", data = vnno };
+                var vinno = new Master_VINNO(conn, (string)obj["Id"]);
+                return new ResponseObject { status = "1", message = "success", data = vinno };
             }
             catch (Exception ex)
             {
@@ -605,8 +605,8 @@ namespace eCoSticker.Controllers.api
 
             try
             {
-                var sobj = new Master_VINNO(conn, Id);
-                string filePath = sobj.StickerRef;              
+                var vinno = new Master_VINNO(conn, Id);
+                string filePath = vinno.StickerRef;              
 
                 System.Drawing.Printing.PrintDocument pd = new System.Drawing.Printing.PrintDocument();
                 pd.DefaultPageSettings.PaperSize = new System.Drawing.Printing.PaperSize("A4", 826, 1169);
@@ -626,17 +626,17 @@ namespace eCoSticker.Controllers.api
                 try
                 {
                    pd.Print();
-                   sobj.PrintCount = sobj.PrintCount + 1;
-                   sobj.ExecCommand.Update(conn);
+                   vinno.PrintCount = vinno.PrintCount + 1;
+                   vinno.ExecCommand.Update(conn);
 
                    log.Id = Guid.NewGuid().ToString("N");
                    log.PrintBy = user;
                    log.PrintDate = DateTime.Now;
                    log.PrinterName = printer.Name;
-                   log.VINNo = sobj.VINNO;
+                   log.VINNo = vinno.VINNO;
                    log.ExecCommand.Insert(conn);
 
-                    var xml = GenerateXml(sobj.Id);
+                    var xml = GenerateXml(vinno.Id);
                     if (xml.status == "0")
                     {
                         return xml;
@@ -648,7 +648,7 @@ namespace eCoSticker.Controllers.api
                     log.PrintBy = user;
                     log.PrintDate = DateTime.Now;
                     log.PrinterName = printer.Name;
-                    log.VINNo = sobj.VINNO;
+                    log.VINNo = vinno.VINNO;
                     log.Remark = ex.Message;
                     log.ExecCommand.Insert(conn);
 
@@ -678,7 +678,7 @@ namespace eCoSticker.Controllers.api
 
             try
             {
-                Master_VINNO VINNo = new Master_VINNO(conn, id);
+                Master_VINNO vinno = new Master_VINNO(conn, id);
                 Sys_Config config = new Sys_Config(conn, "WorkingPath");
 
                 System.Xml.XmlWriterSettings settings = new System.Xml.XmlWriterSettings();
@@ -686,7 +686,7 @@ namespace eCoSticker.Controllers.api
                 settings.IndentChars = "\t";
                 settings.NewLineOnAttributes = true;
 
-                string path = config.Value + "/" + VINNo.VINNO + ".xml";
+                string path = config.Value + "/" + vinno.VINNO + ".xml";
 
 
                 using (System.Xml.XmlWriter writer = System.Xml.XmlWriter.Create(path, settings))
@@ -694,9 +694,9 @@ namespace eCoSticker.Controllers.api
                     writer.WriteStartDocument();
                     writer.WriteStartElement("tabMESInterfacePMCDeviceQU");
 
-                    writer.WriteElementString("sDeviceID", VINNo.Id);
+                    writer.WriteElementString("sDeviceID", vinno.Id);
                     writer.WriteElementString("tTime", DateTime.Now.ToString("yyyyMMddHHmmss"));
-                    writer.WriteElementString("VIN", VINNo.VINNO);
+                    writer.WriteElementString("VIN", vinno.VINNO);
                     writer.WriteElementString("OK_NOK", "OK");
 
                     writer.WriteEndDocument();
