@@ -32,9 +32,7 @@ namespace eCoSticker
 
                 d_result = Math.Ceiling(d_result);
 
-                string[] str_result = d_result.ToString("0.0#", System.Globalization.CultureInfo.InvariantCulture).Split('.');
-
-                int result = Convert.ToInt32(str_result[1]) > 0 ? Convert.ToInt32(str_result[0]) + 1 : Convert.ToInt32(str_result[0]);
+                int result = Convert.ToInt32(d_result);
 
                 return result;
             }
